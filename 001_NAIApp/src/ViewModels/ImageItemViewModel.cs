@@ -21,7 +21,7 @@ public sealed partial class ImageItemViewModel : ObservableObject
         // These are placeholders until Analyze runs. A new item starts as needing review.
         _mainCharacter = "—";
         _candidatesSummary = string.Empty;
-        _disposition = SortDisposition.UnknownReview;
+        _disposition = SortDisposition.NeedsReview;
         _dispositionLabel = "要確認";
     }
 
@@ -43,7 +43,7 @@ public sealed partial class ImageItemViewModel : ObservableObject
     [ObservableProperty] private SortDisposition _disposition;
     [ObservableProperty] private string _dispositionLabel;
 
-    public bool IsAutoSort => Disposition == SortDisposition.Auto;
+    public bool IsAutoSort => Disposition == SortDisposition.AutoSort;
 
     /// <summary>
     /// 要確認の画像をユーザーが明示的に確定した結果（自動解析では得られない裏付け）。
@@ -58,6 +58,15 @@ public sealed partial class ImageItemViewModel : ObservableObject
     /// <summary>Unknown 扱い（振り分け未確定）か。手動登録済みの画像は除外する。</summary>
     public bool IsUnknownCharacter =>
         string.IsNullOrWhiteSpace(SortCharacterName) || string.Equals(SortCharacterName, "Unknown", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>判定の記録に添える作品名。確定済みの作品、なければメイン候補の作品、どちらもなければ空。</summary>
+    public string WorkSelection => Confirmed?.Work ?? MainSelection?.Main?.Signature?.Work ?? string.Empty;
+
+    /// <summary>確定済みのキャラクター名。未確定なら null。</summary>
+    public string? MainCharacterLabel => Confirmed?.Name;
+
+    /// <summary>学習に記録したキャラクターで確定済みにする。作品は <see cref="WorkSelection"/> を引き継ぐ。</summary>
+    public void MarkLearned(string chosen) => MarkConfirmed(chosen, WorkSelection);
 
     public void Analyze(LibraryService library)
     {
@@ -86,7 +95,7 @@ public sealed partial class ImageItemViewModel : ObservableObject
                 .Select(c => $"{c.Name} ({c.Confidence:0.00})"));
 
         Disposition = library.Disposition(analysis);
-        DispositionLabel = Disposition == SortDisposition.Auto ? "自動" : "要確認";
+        DispositionLabel = Disposition == SortDisposition.AutoSort ? "自動" : "要確認";
         // These properties are computed and have no generated notification, so it is raised here.
         OnPropertyChanged(nameof(IsAutoSort));
         OnPropertyChanged(nameof(IsUnknownCharacter));
@@ -101,7 +110,7 @@ public sealed partial class ImageItemViewModel : ObservableObject
         // Does nothing until Analyze has run at least once.
         if (Analysis is null) return;
         Disposition = library.Disposition(Analysis);
-        DispositionLabel = Disposition == SortDisposition.Auto ? "自動" : "要確認";
+        DispositionLabel = Disposition == SortDisposition.AutoSort ? "自動" : "要確認";
         OnPropertyChanged(nameof(IsAutoSort));
     }
 
@@ -115,7 +124,7 @@ public sealed partial class ImageItemViewModel : ObservableObject
         MainCharacter = chosen;
         IsConfident = true;
         // 確定済みは自動振り分けの対象にする。
-        Disposition = SortDisposition.Auto;
+        Disposition = SortDisposition.AutoSort;
         DispositionLabel = "確定済";
         OnPropertyChanged(nameof(IsAutoSort));
         OnPropertyChanged(nameof(SortCharacterName));

@@ -387,7 +387,7 @@ public sealed partial class MainViewModel : ObservableObject
         _executed = FileSorter.Execute(_plan, mode);
 
         var ok = _executed.Count(a => a.Outcome is SortOutcome.Moved or SortOutcome.Copied);
-        var fail = _executed.Count(a => a.Outcome == SortOutcome.Fail);
+        var fail = _executed.Count(a => a.Outcome == SortOutcome.Failed);
 
         // A Move takes files out of the scanned source folder, so their rows are
         // taken out of the list before the re-preview rebuilds the plan from what

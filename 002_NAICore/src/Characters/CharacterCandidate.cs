@@ -2,22 +2,6 @@ using NAI.Core;
 
 namespace NAI.Core.Characters;
 
-/// <summary>Which heuristic produced a candidate, ranked by how trustworthy that signal is.</summary>
-public enum IdentificationMethod
-{
-    /// <summary>A core tag equals a known character name after normalising the underscores.</summary>
-    Exact,
-
-    /// <summary>A core tag shares its full name/surname with a known character.</summary>
-    Partial,
-
-    /// <summary>No known character matched; fell back to the most-emphasised specific tag.</summary>
-    Emphasis,
-
-    /// <summary>Nothing was strong enough; the caller should leave the action flagged for review.</summary>
-    None,
-}
-
 /// <summary>
 /// A single proposal of which character an image is of, with enough context to act on it or show
 /// the user why.
@@ -34,8 +18,8 @@ public sealed record CharacterCandidate
     public double Confidence { get; init; }
 
     /// <summary>
-    /// Only None makes IsUnknown true. An Emphasis fallback with low confidence still counts as a
-    /// proposal. When an initializer omits Method, it defaults to Exact, the first enum member.
+    /// Only None makes IsUnknown true. When an initializer omits Method, it defaults to None, the
+    /// zero value.
     /// </summary>
     public IdentificationMethod Method { get; init; }
 

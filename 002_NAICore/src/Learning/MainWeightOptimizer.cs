@@ -101,7 +101,7 @@ public static class MainWeightOptimizer
             bestAcc > baselineAcc + 1e-9);
     }
 
-    private static (double accuracy, double margin) Evaluate(
+    private static (double Accuracy, double margin) Evaluate(
         List<MainSelectionExample> examples,
         MainSelectionWeights w)
     {

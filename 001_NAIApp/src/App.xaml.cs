@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace NAI.App;
+
+public partial class App : Application
+{
+}
