@@ -107,8 +107,8 @@ public sealed partial class ImageItemViewModel : ObservableObject
 
     public void ApplyDisposition(LibraryService library)
     {
-        // Does nothing until Analyze has run at least once.
-        if (Analysis is null) return;
+        // Does nothing until Analyze has run at least once, and keeps a user confirmation.
+        if (Analysis is null || Confirmed is not null) return;
         Disposition = library.Disposition(Analysis);
         DispositionLabel = Disposition == SortDisposition.AutoSort ? "自動" : "要確認";
         OnPropertyChanged(nameof(IsAutoSort));

@@ -385,6 +385,8 @@ public sealed partial class MainViewModel : ObservableObject
 
         // Replaces any earlier execution, so undo covers only the latest Apply.
         _executed = FileSorter.Execute(_plan, mode);
+        // Rows moved out by an earlier Apply are no longer undoable, so they are not put back.
+        _movedOut.Clear();
 
         var ok = _executed.Count(a => a.Outcome is SortOutcome.Moved or SortOutcome.Copied);
         var fail = _executed.Count(a => a.Outcome == SortOutcome.Failed);
@@ -433,7 +435,8 @@ public sealed partial class MainViewModel : ObservableObject
     [RelayCommand(CanExecute = nameof(CanUndo))]
     private void Undo()
     {
-        if (_executed is null || !TryCreateSorter(out _)) return;
+        // Needs no scanned rows: a Move may have taken every row out of the list.
+        if (_executed is null) return;
 
         FileSorter.Undo(_executed);
 
