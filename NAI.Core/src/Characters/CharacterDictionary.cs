@@ -1,5 +1,3 @@
-using NAI.Core;
-
 namespace NAI.Core.Characters;
 
 /// <summary>One ranked hit from a fingerprint lookup.</summary>
@@ -133,12 +131,12 @@ public sealed class CharacterDictionary
                 results.Add(new CharacterMatch(character, score));
         }
 
-        var mutable = new List<CharacterMatch>();
-        mutable.AddRange(results
+        return results
             .OrderByDescending(r => r.Score)
             .ThenByDescending(r => r.Character.IsStandard)
-            .Take(top));
-        return new ListSnapshot<CharacterMatch>(mutable);
+            .Take(top)
+            .ToList()
+            .AsReadOnly();
     }
 
     /// <summary>
