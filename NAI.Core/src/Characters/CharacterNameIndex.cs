@@ -38,11 +38,11 @@ public sealed class CharacterNameIndex
         // Duplicates are detected by trimmed name, ignoring case only. Names that differ just in
         // width or kana type stay separate, even though Search treats them as equal.
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var ordinal = StringComparer.Create(CultureInfo.GetCultureInfo("ja-JP"), ignoreCase: true); // culture-aware name order
+        var nameOrder = StringComparer.Create(CultureInfo.GetCultureInfo("ja-JP"), ignoreCase: true); // culture-aware name order
         // Sorting by Source before dedup (OrderBy is stable) makes a curated entry win over a
         // learned one with the same name. The final sort then orders by source and culture-aware
         // name.
-        _entries = [.. entries.Where(e => !string.IsNullOrWhiteSpace(e.Name)).Select(e => e with { Name = e.Name.Trim() }).OrderBy(e => e.Source).Where(e => seen.Add(e.Name)).OrderBy(e => e.Source).ThenBy(e => e.Name, ordinal)];
+        _entries = [.. entries.Where(e => !string.IsNullOrWhiteSpace(e.Name)).Select(e => e with { Name = e.Name.Trim() }).OrderBy(e => e.Source).Where(e => seen.Add(e.Name)).OrderBy(e => e.Source).ThenBy(e => e.Name, nameOrder)];
     }
 
     /// <summary>A name-only catalog derived from the current user's folder decisions.</summary>

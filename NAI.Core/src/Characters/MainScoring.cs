@@ -102,13 +102,13 @@ public static class MainScoring
     /// <returns>0〜1。1 が図の中央、0 が隅。</returns>
     public static double Centrality(double? x, double? y)
     {
-        const double unknowable = 0.5; // 座標不明時の値
+        const double unknownPosition = 0.5; // 座標不明時の値
 
         // If either coordinate is missing, the result is the neutral 0.5, halfway between a corner
         // and the centre.
         if (x is not { } cx || y is not { } cy)
         {
-            return unknowable;
+            return unknownPosition;
         }
         // MaxCenterDistance is the square root of 0.5, the distance from the centre to a corner.
         // Example: (0.75, 0.5) is 0.25 away and gives 1 - 0.25 / 0.7071, about 0.646.

@@ -101,7 +101,7 @@ public static class MainWeightOptimizer
             bestAcc > baselineAcc + 1e-9);
     }
 
-    private static (double Accuracy, double margin) Evaluate(
+    private static (double Accuracy, double Margin) Evaluate(
         List<MainSelectionExample> examples,
         MainSelectionWeights w)
     {
@@ -129,9 +129,9 @@ public static class MainWeightOptimizer
             }
         }
 
-        double denorm = (double)correct / examples.Count;
+        double accuracy = (double)correct / examples.Count;
         double avgMargin = correct == 0 ? 0 : margin / correct;
-        return (denorm, avgMargin);
+        return (accuracy, avgMargin);
     }
 
     /// <summary>

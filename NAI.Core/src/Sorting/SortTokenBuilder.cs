@@ -26,17 +26,17 @@ public static class SortTokenBuilder
         var date = created ?? SafeCreationTime(sourcePath);
 
         // A confirmed character takes priority; MainSelection is used otherwise.
-        var conf = main?.Main;
+        var mainCandidate = main?.Main;
 
         // Keys ignore case, so {work} also matches. A confirmed character's Work wins even when
         // null, giving "Unknown" rather than the selection's work.
-        var t = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        return new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
             // {Work}: copyright name
-            ["Work"] = Fallback(confirmed is not null ? confirmed.Work : conf?.Signature?.Work),
+            ["Work"] = Fallback(confirmed is not null ? confirmed.Work : mainCandidate?.Signature?.Work),
 
             // {Character}: character name
-            ["Character"] = Fallback(confirmed?.Name ?? conf?.Name),
+            ["Character"] = Fallback(confirmed?.Name ?? mainCandidate?.Name),
 
             // {Model}: normalized model name
             ["Model"] = Fallback(NormalizeModel(meta.Source)),
@@ -53,8 +53,6 @@ public static class SortTokenBuilder
             ["OriginalName"] = Path.GetFileNameWithoutExtension(sourcePath),
             ["Ext"] = Path.GetExtension(sourcePath).TrimStart('.'),
         };
-
-        return t;
     }
 
     /// <summary>
