@@ -31,7 +31,7 @@ public sealed partial class MainViewModel : ObservableObject
     [ObservableProperty] private string? _sourceFolder;
     [ObservableProperty] private string? _dbPath;
     [ObservableProperty] private string? _destinationRoot;
-    [ObservableProperty] private string _template = "{Work}\\{Character}\\{yyyy}-{MM}\\{OriginalName}.{Ext}";
+    [ObservableProperty] private string _template = SortTokenBuilder.DefaultTemplate;
     [ObservableProperty] private bool _moveInsteadOfCopy;
 
     [ObservableProperty] private ImageItemViewModel? _selectedImage;

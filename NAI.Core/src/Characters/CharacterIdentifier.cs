@@ -5,7 +5,7 @@ using NAI.Core.Text;
 namespace NAI.Core.Characters;
 
 /// <summary>
-/// Phase 1 character identification: maps each character block to a character name.
+/// Character identification: maps each character block to a character name.
 /// Strictly I/O-free, deterministic, and stateless (the dictionary is injected).
 ///
 /// Blocks come from the prompt's char_captions (NAI convention), or — when

@@ -100,7 +100,7 @@ public sealed class CharacterNameIndex
         // There are three ranks per source, and the bucket index is source * 3 + rank. A Learned
         // (1) name-substring hit (1) goes to bucket 4. This relies on the enum values being 0, 1,
         // ... without gaps.
-        var buckets = System.Enum.GetValues<CharacterNameSource>().Length;
+        var buckets = Enum.GetValues<CharacterNameSource>().Length;
         var ranked = Enumerable.Range(0, buckets * 3).Select(_ => new List<CharacterNameEntry>()).ToArray();
         foreach (var entry in _entries)
         {

@@ -191,7 +191,7 @@ public static class MainWeightOptimizer
     /// Divides by the sum so the weights total 1. For example, 1, 1, 2, 0, 0, 0 with sum 4 gives
     /// 0.25, 0.25, 0.5, 0, 0, 0.
     /// </summary>
-    private static MainSelectionWeights FromSpan(System.ReadOnlySpan<double> v, double sum)
+    private static MainSelectionWeights FromSpan(ReadOnlySpan<double> v, double sum)
     {
         return new MainSelectionWeights
         {
